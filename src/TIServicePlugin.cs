@@ -452,6 +452,34 @@ namespace TIPlugin
 			GetConfigListInternal(List).Save(true, SavePath);
 		}
 
+		/// <summary>Интерфейс API плагина: сам плагин, через него администратор получает IBasicAdmin.
+		/// </summary>
+		public virtual object GetPluginAPI()
+		{
+			return this;
+		}
+
+		/// <summary>Получение параметра конфигурации. В базовом плагине параметров нет.
+		/// </summary>
+		public virtual object GetConfig(ConfigRequestType Request, object Param2, object Param3)
+		{
+			return null;
+		}
+
+		/// <summary>Установка параметра конфигурации. В базовом плагине параметров нет.
+		/// </summary>
+		public virtual object SetConfig(ConfigRequestType Request, object Value, object Param2, object Param3)
+		{
+			return null;
+		}
+
+		/// <summary>Поиск в списке. В базовом плагине поиска нет.
+		/// </summary>
+		public virtual object FindInList(APIListType List, object Request)
+		{
+			return null;
+		}
+
         #region Явные реализации интерфейсов
         /// <summary>Получение интерфейса API. Обертка, перегружаемый
         /// метод расположен в GetPluginAPI

@@ -29,7 +29,7 @@ namespace TIPlugin
 		/// </summary>
 		/// <param name="guid"></param>
 		/// <param name="owner"></param>
-		private XMLConfigItem(Guid guid, XMLConfig owner)
+		protected XMLConfigItem(Guid guid, XMLConfig owner)
 		{
 			this.guid = guid;
 			this.owner = owner;
@@ -183,6 +183,10 @@ namespace TIPlugin
 		{
 			return GetXMLElName();
 		}
+
+		/// <summary>Создает элемент своего типа с указанным GUID, не добавляя его в список.
+		/// </summary>
+		public abstract XMLConfigItem CreateItem(Guid guid);
 
 		/// <summary>Альтернативный вариант создания: создает элемент с новым GUID.
 		/// </summary>
