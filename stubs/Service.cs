@@ -100,7 +100,7 @@ namespace ServiceStandIn
 	/// </summary>
 	public class XMLElement : IXMLDOMElement
 	{
-		public readonly XmlElement Element;
+		private readonly XmlElement Element;
 
 		public XMLElement(XmlElement element)
 		{
