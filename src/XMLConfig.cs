@@ -415,8 +415,7 @@ namespace TIPlugin
         {
             if (saveRequest || force)
             {
-                // Cleared before writing. If building or writing fails, the error is only logged,
-                // and a later unforced Save does nothing until SaveRequest is called again.
+                // Cleared before writing; set again if building or writing fails, so a later Save retries.
                 saveRequest = false;
                 try
                 {
@@ -447,7 +446,8 @@ namespace TIPlugin
                 }
                 catch (Exception e)
                 {
-                    // Errors are logged as loError and swallowed, and the caller gets no signal.
+                    // Errors are logged as loError, and the caller gets no signal.
+                    saveRequest = true;
                     plugin.LogMessage(String.Format(PluginRes.strXMLConfigErrorSave, GetFileName(), e.Message), TIServicePlugin.EventType.loError);
                 }
             }
