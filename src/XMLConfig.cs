@@ -236,16 +236,16 @@ namespace TIPlugin
 			if (String.IsNullOrEmpty(xml))
 				xml = String.Format("<{0}/>", GetXMLElName());
 
-			XmlDocument MSXML = new XmlDocument();
+			XmlDocument xmlDoc = new XmlDocument();
 			// With no resolver, external resources referenced by the incoming XML are not fetched.
-			MSXML.XmlResolver = null;
-			MSXML.LoadXml(xml);
+			xmlDoc.XmlResolver = null;
+			xmlDoc.LoadXml(xml);
 
 			// The list is marked for saving before the XML is applied, so the flag stays set even
 			// when the root check or a derived handler throws. A malformed string fails in LoadXml
 			// first and sets nothing.
 			SaveRequest();
-			SetFromXML(MSXML, updateOptions);
+			SetFromXML(xmlDoc, updateOptions);
 		}
 
 		protected internal void SetFromXML(XmlDocument doc, ConfigUpdateOptionsSet updateOptions)
@@ -312,7 +312,7 @@ namespace TIPlugin
 		/// <param name="attrLevel">Уровень детализации на выдачу</param>
 		public string GetToXML(object Param1, object Param2, TrafInsp.ConfigAttrLevelType attrLevel)
 		{
-			System.Xml.XmlDocument xmlDoc = new XmlDocument();
+			XmlDocument xmlDoc = new XmlDocument();
 
 			lock (thisLock)
 			{
