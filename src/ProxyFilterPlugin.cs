@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using MSXML2;
 using TrafInsp;
 
 namespace TIPlugin

@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Resources;
-using System.Security.Cryptography;
 using MSXML2;
 using TrafInsp;
 
@@ -524,6 +521,6 @@ namespace TIPlugin
         }
         #endregion
 
-	}	// class TIPlugin
+	}	// class TIServicePlugin
 
 }
