@@ -121,7 +121,7 @@ namespace TIPlugin
                 if (String.IsNullOrEmpty(strV))
                     value = Guid.Empty;
                 else
-                    value = new Guid(xmlAttr.Value);
+                    value = new Guid(strV);
             }
         }
 
