@@ -100,16 +100,16 @@ namespace ServiceStandIn
 	/// </summary>
 	public class XMLElement : IXMLDOMElement
 	{
-		private readonly XmlElement Element;
+		private readonly XmlElement element;
 
 		public XMLElement(XmlElement element)
 		{
-			Element = element;
+			this.element = element;
 		}
 
 		public void setAttribute(string name, object value)
 		{
-			Element.SetAttribute(name, Convert.ToString(value));
+			element.SetAttribute(name, Convert.ToString(value));
 		}
 	}
 
